@@ -34,10 +34,7 @@ namespace EldeTor.Licensing
                 bytes.AddRange(BitConverter.GetBytes(Expiration.ToBinary()));
 
             if ((Features & SerialNumberFeature.MachineID) != 0)
-            {
-                byte[] tmp = EldeTor.Licensing.Utils.Base32Url.FromBase32String(MachineID);
-                bytes.AddRange(tmp);
-            }
+                bytes.AddRange(EldeTor.Licensing.Utils.Base32Url.FromBase32String(MachineID));
 
             if (UserData != null && UserData.Length > 0)
                 bytes.AddRange(UserData);
